@@ -4,7 +4,6 @@ using System.IO;
 using System.Linq;
 using System.Reflection;
 using BepInEx;
-using BepInEx.Configuration;
 using BepInEx.Logging;
 /// <summary>
 /// BepInEx preloader patcher: rewrites Assembly-CSharp.dll before it loads so Photon's type scan

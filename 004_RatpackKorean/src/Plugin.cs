@@ -13,8 +13,8 @@ using XUnity.AutoTranslator.Plugin.Core;
 
 namespace RatpackKorean {
     [BepInPlugin("local.ratpack.korean", "Ratpack Korean", "1.1.1")]
-    [BepInDependency("com.willis.rounds.unbound", DependencyFlags.HardDependency)]
-    [BepInDependency("gravydevsupreme.xunity.autotranslator", DependencyFlags.HardDependency)]
+    [BepInDependency("com.willis.rounds.unbound", BepInDependency.DependencyFlags.HardDependency)]
+    [BepInDependency("gravydevsupreme.xunity.autotranslator", BepInDependency.DependencyFlags.HardDependency)]
     public sealed class Plugin : BaseUnityPlugin {
         static Plugin instance;
         static readonly Dictionary<char, Sprite> Glyphs = new Dictionary<char, Sprite>();
