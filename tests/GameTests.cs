@@ -153,8 +153,8 @@ public class GameTests {
     [Fact]
     public void MaskedKoreanLabelsSwitchFontAndClearStaleSubMeshes() {
         string output = Play("popup Banner GAME OVER\npopup GameOverText GAME OVER\n");
-        Shows(output, "popup Banner: \"게임 오버\" font=SourceHanSansKR-Regular SDF material=RatpackKorean_Masked_LiberationSans SDF Material",
-            "sub-meshes drawing=0", "auto-size 14-40");
+        Shows(output, "popup Banner: \"게임 오버\" font=SourceHanSansKR-Regular SDF material=RatpackKorean_Masked_LiberationSans SDF Material " +
+            "shader=TextMeshPro/Distance Field color=RGBA(1.000, 1.000, 1.000, 1.000) size 40 mask graphic=shown sub-meshes drawing=0", "auto-size 14-40");
         Assert.DoesNotContain("RatpackExpansion_Retry_Banner", output);
     }
 
