@@ -49,7 +49,6 @@ namespace BepInEx {
     }
 
     public static class Paths {
-        public static string GameRootPath { get; internal set; }
         public static string BepInExRootPath { get; internal set; }
         public static string ManagedPath { get; internal set; }
         public static string PatcherPluginPath { get; internal set; }
@@ -86,7 +85,6 @@ namespace BepInEx.Preloader {
         /// result before anything else touches it.
         /// </summary>
         public static void Run(string gameRoot) {
-            Paths.GameRootPath = gameRoot;
             Paths.BepInExRootPath = Path.Combine(gameRoot, "BepInEx");
             Paths.ManagedPath = Path.Combine(gameRoot, "Managed");
             Paths.PatcherPluginPath = Path.Combine(Paths.BepInExRootPath, "patchers");
