@@ -101,7 +101,7 @@ namespace GartaTia.ExpansionKorean
                 // Disambiguate only display units after digits or in a slash. This avoids
                 // changing words such as "vs" (versus) or "shop" in unrelated phrases.
                 localized = Regex.Replace(localized, "(?<=\\d)\\s*s\\b|(?<=/)s\\b", "초", RegexOptions.IgnoreCase);
-                localized = Regex.Replace(localized, "\\bdeg\\b", "도", RegexOptions.IgnoreCase);
+                localized = Regex.Replace(localized, "(?<=\\d)deg\\b|\\bdeg\\b", "도", RegexOptions.IgnoreCase);
                 // An unchanged key returns null, so callers keep the original text with its tags.
                 if (localized != key) return localized;
             }

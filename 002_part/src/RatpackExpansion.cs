@@ -24,6 +24,7 @@ public sealed class RatpackExpansion : BaseUnityPlugin
     private static readonly Dictionary<Type, FieldInfo> FollowTargets = new Dictionary<Type, FieldInfo>();
     private static readonly Type ParticleType = AccessTools.TypeByName("GeneralParticleSystem");
     private static readonly FieldInfo IsPlaying = AccessTools.Field(ParticleType, "isPlaying");
+    private static readonly ManualLogSource UiLog = BepInEx.Logging.Logger.CreateLogSource("Ratpack Expansion UI");
     private readonly Dictionary<TextMeshProUGUI, Component[]> RetryLabels = new Dictionary<TextMeshProUGUI, Component[]>();
     private float nextUiCheck;
 
@@ -228,7 +229,7 @@ public sealed class RatpackExpansion : BaseUnityPlugin
             return true;
         }
 
-        BepInEx.Logging.Logger.CreateLogSource("Ratpack Expansion UI").LogInfo("Keeping ordinary card categories: Root grouping template does not match this Unbound version.");
+        UiLog.LogInfo("Keeping ordinary card categories: Root grouping template does not match this Unbound version.");
         return false;
     }
 
