@@ -72,7 +72,7 @@ public class GameTests {
     [InlineData("QUJD", "Invalid Korean dictionary row")]
     [InlineData("bWF4IGhw\tZHVwbGljYXRl", "An item with the same key has already been added")]
     public void BadExpansionDictionaryStopsOnlyThatPart(string row, string error) {
-        string output = PlayChanged(game => File.AppendAllText(Path.Combine(game, "BepInEx/plugins/GartaTiaExpansionKorean/ExpansionKorean.b64.tsv"), row + "\n"), "wait 1\n");
+        string output = PlayChanged(game => File.AppendAllText(Path.Combine(game, "BepInEx/plugins/GartaTia.ExpansionKorean/ExpansionKorean.b64.tsv"), row + "\n"), "wait 1\n");
         Shows(output, error, "Expansion compatibility enabled", "dictionary entries");
         Assert.DoesNotContain("Expansion Korean ready", output);
     }
