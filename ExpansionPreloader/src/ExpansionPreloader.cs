@@ -18,10 +18,10 @@ public static class ExpansionPreloader {
   // Exactly one GetTypes call must exist; otherwise patching stops rather than rewrite an
   // unexpected method body.
   if(callvirt.Length!=1) throw new InvalidOperationException("Unexpected Photon type discovery; refusing an unverified patch.");
-  var path=Directory.GetFiles(Paths.PluginPath,"RatpackExpansion.dll",SearchOption.AllDirectories);
-  if(path.Length!=1) throw new InvalidOperationException("Expected one RatpackExpansion.dll");
+  var paths=Directory.GetFiles(Paths.PluginPath,"RatpackExpansion.dll",SearchOption.AllDirectories);
+  if(paths.Length!=1) throw new InvalidOperationException("Expected one RatpackExpansion.dll");
   // Disposed after import; only the reference is kept.
-  using var plugin=Mono.Cecil.AssemblyDefinition.ReadAssembly(path[0]);
+  using var plugin=Mono.Cecil.AssemblyDefinition.ReadAssembly(paths[0]);
   var helper=plugin.MainModule.Types.Single(t=>t.Name=="RatpackExpansion").Methods.Single(m=>m.Name=="GetLoadableTypes");
   // Call replaces Callvirt because the helper is static; it takes the Assembly left on the stack
   // and returns Type[], matching GetTypes().

@@ -43,7 +43,7 @@ namespace GartaTia.ExpansionKorean
                         Encoding.UTF8.GetString(Convert.FromBase64String(pair[1])));
             }
             Unbound.RegisterClientSideMod("gartatia.ratpack.expansion.korean");
-            AutoTranslator.Default.RegisterOnTranslatingCallback(new Action<ComponentTranslationContext>(TranslateComponent));
+            AutoTranslator.Default.RegisterOnTranslatingCallback(TranslateComponent);
             new Harmony("gartatia.ratpack.expansion.korean").Patch(
                 AccessTools.Method(typeof(CardInfoDisplayer), "DrawCard"),
                 prefix: new HarmonyMethod(typeof(Plugin), "CardDisplayPrefix"));
@@ -53,7 +53,7 @@ namespace GartaTia.ExpansionKorean
         void OnDestroy()
         {
             if (AutoTranslator.Default != null)
-                AutoTranslator.Default.UnregisterOnTranslatingCallback(new Action<ComponentTranslationContext>(TranslateComponent));
+                AutoTranslator.Default.UnregisterOnTranslatingCallback(TranslateComponent);
         }
 
         static void TranslateComponent(ComponentTranslationContext context)

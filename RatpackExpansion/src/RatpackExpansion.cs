@@ -30,8 +30,8 @@ public sealed class RatpackExpansion : BaseUnityPlugin
 
     private void Awake()
     {
-        var uiPatch = Chainloader.PluginInfos["Systems.R00t.CoreModual"].Instance.GetType().Assembly;
-        var lambda = uiPatch.GetType("RootCore.Patches.ToggleCardsMenuPatchNew+<>c", true);
+        var rootCore = Chainloader.PluginInfos["Systems.R00t.CoreModual"].Instance.GetType().Assembly;
+        var lambda = rootCore.GetType("RootCore.Patches.ToggleCardsMenuPatchNew+<>c", true);
         var harmony = new Harmony("gartatia.ratpack.expansion");
         harmony.Patch(AccessTools.Method(lambda, "<Postfix>b__0_0"), prefix: new HarmonyMethod(typeof(RatpackExpansion), nameof(CheckRootMenuTemplate)));
 
@@ -91,8 +91,8 @@ public sealed class RatpackExpansion : BaseUnityPlugin
     /// </summary>
     private static bool CheckCardBarGraphics(object __instance, int __0, Color __1, ref Color __result)
     {
-        var playerBar = AccessTools.Method(__instance.GetType(), "PlayersCardBar", new Type[] { typeof(int) });
-        var bar = (Component)playerBar.Invoke(__instance, new object[] { __0 });
+        var playersCardBar = AccessTools.Method(__instance.GetType(), "PlayersCardBar", new Type[] { typeof(int) });
+        var bar = (Component)playersCardBar.Invoke(__instance, new object[] { __0 });
         if (bar != null && bar.GetComponentsInChildren<Graphic>().Any(g => g.gameObject.name.Contains("CarrdOrange")))
         {
             return true;

@@ -237,25 +237,25 @@ namespace RatpackKorean {
         /// Turns the escapes \n, \r and \t in the dictionary file back into real control
         /// characters.
         /// </summary>
-        static string Unescape(string x) => x.Replace("\\n", "\n").Replace("\\r", "\r").Replace("\\t", "\t");
+        static string Unescape(string text) => text.Replace("\\n", "\n").Replace("\\r", "\r").Replace("\\t", "\t");
         /// <summary>
         /// Runs before the label's Set: replaces the incoming text with its translation, but keeps
         /// the English when the translation changed and contains any non-ASCII char with no atlas
         /// sprite.
         /// </summary>
         static void TextPrefix(ref string __0) {
-            string y = Translate(__0);
+            string translated = Translate(__0);
             // Fail closed: a missing atlas glyph would otherwise appear as a blocky square.
-            if (y != __0 && y.Any(c => c > 127 && !Glyphs.ContainsKey(c))) return;
-            __0 = y;
+            if (translated != __0 && translated.Any(c => c > 127 && !Glyphs.ContainsKey(c))) return;
+            __0 = translated;
         }
         /// <summary>
         /// Glyph and Has prefixes answer from the atlas for characters it holds and fall through to
         /// the game's own font for the rest.
         /// </summary>
         static bool GlyphPrefix(char __0, ref Sprite __result) {
-            if (!Glyphs.TryGetValue(__0, out Sprite s)) return true;
-            __result = s; return false;
+            if (!Glyphs.TryGetValue(__0, out Sprite sprite)) return true;
+            __result = sprite; return false;
         }
         static bool HasPrefix(char __0, ref bool __result) {
             if (!Glyphs.ContainsKey(__0)) return true;
