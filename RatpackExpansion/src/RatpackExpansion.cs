@@ -12,6 +12,7 @@ using HarmonyLib;
 using UnboundLib;
 using UnboundLib.Utils.UI;
 using UnityEngine;
+using UnityEngine.Rendering;
 using UnityEngine.UI;
 using TMPro;
 
@@ -172,15 +173,15 @@ public sealed class RatpackExpansion : BaseUnityPlugin
             material.name = "RatpackExpansion_Retry_" + text.name;
             if (material.HasProperty("_ZTestMode"))
             {
-                material.SetFloat("_ZTestMode", 8f);
+                material.SetFloat("_ZTestMode", (float)CompareFunction.Always);
             }
             if (material.HasProperty("_StencilComp"))
             {
-                material.SetFloat("_StencilComp", 8f);
+                material.SetFloat("_StencilComp", (float)CompareFunction.Always);
             }
             if (material.HasProperty("_ColorMask"))
             {
-                material.SetFloat("_ColorMask", 15f);
+                material.SetFloat("_ColorMask", (float)ColorWriteMask.All);
             }
             // Keeps the copied material alive across scene loads while the label still points at
             // it.

@@ -8,6 +8,7 @@ using System.Linq;
 using System.Text.RegularExpressions;
 using TMPro;
 using UnityEngine;
+using UnityEngine.Rendering;
 using UnityEngine.UI;
 using XUnity.AutoTranslator.Plugin.Core;
 
@@ -113,7 +114,7 @@ namespace RatpackKorean {
                     if (shader == null) throw new InvalidOperationException("Missing Unity GUI/Text Shader for Korean HUD overlay.");
                     overlayMaterial = new Material(shader);
                     overlayMaterial.name = "RatpackKorean_HUD_Overlay";
-                    overlayMaterial.renderQueue = 4000;
+                    overlayMaterial.renderQueue = (int)RenderQueue.Overlay;
                     overlayMaterial.color = Color.white;
                     UnityEngine.Object.DontDestroyOnLoad(overlayMaterial);
                 }

@@ -172,3 +172,9 @@ namespace UnityEngine {
         }
     }
 }
+
+namespace UnityEngine.Rendering {
+    public enum CompareFunction { Always = 8 }
+    public enum ColorWriteMask { All = 15 }
+    public enum RenderQueue { Overlay = 4000 }
+}
